@@ -1,5 +1,7 @@
 namespace LorlaTec.Contracts;
 
+public sealed record CreateSessionRequest(string DeviceLabel);
+
 /// <summary>
 /// SourceDevice may be omitted and then stays null.
 /// </summary>

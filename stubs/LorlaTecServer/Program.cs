@@ -1,0 +1,121 @@
+// Stand-in for the LorlaTec server, which is not part of this project: a small in-memory ASP.NET Core
+// minimal API with the routes that LorlaTecApi calls (shared/design.md). Sign-in is a plain stand-in:
+// it checks the form of the credentials only. Not the real service.
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using LorlaTec.Contracts;
+
+LorlaTecServer.Build(args).Run();
+
+public static class LorlaTecServer
+{
+    public static WebApplication Build(string[] args)
+    {
+        var app = WebApplication.CreateSlimBuilder(args).Build();
+        var technicians = new ConcurrentDictionary<string, DateTimeOffset>();
+        var sessions = new ConcurrentDictionary<string, Session>();
+
+        (Session? Session, string? Role, IResult? Refusal) Open(string code, HttpContext http)
+        {
+            if (!sessions.TryGetValue(code.Replace(" ", ""), out var session))
+                return (null, null, Refuse(404, "Código de sessão não encontrado."));
+            var role = session.RoleOf(Bearer(http));
+            return (session, role, role is null ? Refuse(401, "Token de sessão inválido.") : null);
+        }
+
+        app.MapPost("/api/v1/technicians/login", (TechnicianLoginRequest login) =>
+        {
+            if (string.IsNullOrWhiteSpace(login.Username) || string.IsNullOrWhiteSpace(login.Password)
+                || login.TOTPCode is not { Length: 6 } || !login.TOTPCode.All(char.IsAsciiDigit))
+                return Refuse(401, "Usuário, senha ou código TOTP inválidos.");
+            var response = new TechnicianLoginResponse(NewToken(), login.Username, DateTimeOffset.UtcNow.AddHours(8));
+            technicians[response.AccessToken] = response.ExpiresAt;
+            return Results.Ok(response);
+        });
+
+        app.MapPost("/api/v1/session-requests", (CreateSessionRequest request) =>
+        {
+            Session session;
+            do session = new Session(RandomNumberGenerator.GetInt32(100_000_000, 1_000_000_000).ToString(), request.DeviceLabel ?? "");
+            while (!sessions.TryAdd(session.Code, session));
+            return Results.Ok(session.Response("device"));
+        });
+
+        app.MapPost("/api/v1/session-requests/{code}/request", (string code, RequestAccessRequest request, HttpContext http) =>
+        {
+            if (!technicians.TryGetValue(Bearer(http) ?? "", out var expiresAt) || expiresAt <= DateTimeOffset.UtcNow)
+                return Refuse(401, "Autenticação do técnico inválida ou expirada.");
+            if (!sessions.TryGetValue(code.Replace(" ", ""), out var session))
+                return Refuse(404, "Código de sessão não encontrado.");
+            lock (session)
+            {
+                if (session.State != "waiting")
+                    return Refuse(409, "Este código não aceita novas solicitações.");
+                session.State = "pending";
+                session.TechnicianName = request.TechnicianName ?? "";
+                session.TechnicianToken = NewToken();
+                session.RequestedControl = request.Capabilities?.Contains("control") == true;
+            }
+            return Results.Ok(session.Response("technician"));
+        });
+
+        app.MapPost("/api/v1/session-requests/{code}/consent", (string code, ConsentRequest consent, HttpContext http) =>
+        {
+            var (session, role, refusal) = Open(code, http);
+            if (refusal is not null || role != "device") return refusal ?? Refuse(401, "Somente o cliente pode consentir.");
+            lock (session!)
+            {
+                if (session.State != "pending")
+                    return Refuse(409, "Não há solicitação pendente para este código.");
+                session.State = consent.Approved ? "approved" : "denied";
+                session.ViewGranted = consent.Approved && consent.AllowView;
+                session.ControlGranted = session.ViewGranted && consent.AllowControl && session.RequestedControl;
+                session.ChatGranted = consent.Approved && consent.AllowChat;
+                session.FilesGranted = consent.Approved && consent.AllowFiles;
+            }
+            return Results.Ok(session.Response(role));
+        });
+
+        app.MapGet("/api/v1/session-requests/{code}", (string code, HttpContext http) =>
+        {
+            var (session, role, refusal) = Open(code, http);
+            return refusal ?? Results.Ok(session!.Response(role!));
+        });
+
+        app.MapPost("/api/v1/session-requests/{code}/end", (string code, HttpContext http) =>
+        {
+            var (session, role, refusal) = Open(code, http);
+            if (refusal is not null) return refusal;
+            session!.State = "ended";
+            return Results.Ok(session.Response(role!));
+        });
+
+        return app;
+    }
+
+    private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+
+    private static IResult Refuse(int status, string message) =>
+        Results.Text(message, "text/plain; charset=utf-8", statusCode: status);
+
+    private static string? Bearer(HttpContext http) =>
+        http.Request.Headers.Authorization.ToString() is var header && header.StartsWith("Bearer ") ? header[7..].Trim() : null;
+
+    private sealed class Session(string code, string deviceLabel)
+    {
+        public string Code => code;
+        public string DeviceToken { get; } = NewToken();
+        public string TechnicianToken = "";
+        public string TechnicianName = "";
+        public string State = "waiting";
+        public bool RequestedControl, ViewGranted, ControlGranted, ChatGranted, FilesGranted;
+        private readonly DateTimeOffset _expiresAt = DateTimeOffset.UtcNow.AddHours(1);
+
+        public string? RoleOf(string? token) =>
+            string.IsNullOrEmpty(token) ? null : token == DeviceToken ? "device" : token == TechnicianToken ? "technician" : null;
+
+        public SessionResponse Response(string role) => new(
+            code, role == "device" ? DeviceToken : "", role == "technician" ? TechnicianToken : "", State, deviceLabel,
+            TechnicianName, _expiresAt, RequestedControl, ViewGranted, ControlGranted, false, false);
+    }
+}

@@ -1,0 +1,36 @@
+using LorlaTec.Contracts;
+using Microsoft.AspNetCore.Builder;
+
+namespace LorlaTec.Tests;
+
+/// <summary>Starts the server stand-in in-process on 127.0.0.1 with a free port.</summary>
+public sealed class ServerFixture : IAsyncLifetime
+{
+    private readonly WebApplication _server = LorlaTecServer.Build(["--urls", "http://127.0.0.1:0"]);
+
+    public Uri BaseAddress { get; private set; } = null!;
+
+    public LorlaTecApi Api => new(BaseAddress);
+
+    public async Task InitializeAsync()
+    {
+        await _server.StartAsync();
+        BaseAddress = new Uri(_server.Urls.First());
+    }
+
+    public async Task DisposeAsync() => await _server.DisposeAsync();
+
+    /// <summary>A device's request that a signed-in technician asked for, and the device answered.</summary>
+    public async Task<(SessionResponse Device, SessionResponse Technician)> ConsentedAsync(
+        bool approved = true, bool control = true, bool chat = true, bool files = true, string[]? capabilities = null)
+    {
+        var login = await Api.LoginTechnicianAsync("Ana Souza", "senha", "123456");
+        var device = await Api.CreateAsync("PC da recepção");
+        var technician = await Api.RequestAccessAsync(device.Code, login.DisplayName, capabilities ?? ["view", "control"], login.AccessToken);
+        await Api.ConsentAsync(device.Code, device.DeviceToken, approved, approved, control, default, chat, files);
+        return (device, technician);
+    }
+}
+
+[CollectionDefinition("server")]
+public sealed class ServerCollection : ICollectionFixture<ServerFixture>;
