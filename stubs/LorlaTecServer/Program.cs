@@ -2,6 +2,7 @@
 // minimal API with the routes that LorlaTecApi calls (shared/design.md). Sign-in is a plain stand-in:
 // it checks the form of the credentials only. Not the real service.
 using System.Collections.Concurrent;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using LorlaTec.Contracts;
 
@@ -12,6 +13,7 @@ public static class LorlaTecServer
     public static WebApplication Build(string[] args)
     {
         var app = WebApplication.CreateSlimBuilder(args).Build();
+        app.UseWebSockets();
         var technicians = new ConcurrentDictionary<string, DateTimeOffset>();
         var sessions = new ConcurrentDictionary<string, Session>();
 
@@ -82,16 +84,35 @@ public static class LorlaTecServer
             return refusal ?? Results.Ok(session!.Response(role!));
         });
 
-        app.MapPost("/api/v1/session-requests/{code}/end", (string code, HttpContext http) =>
+        app.MapPost("/api/v1/session-requests/{code}/end", async (string code, HttpContext http) =>
         {
             var (session, role, refusal) = Open(code, http);
             if (refusal is not null) return refusal;
             session!.State = "ended";
+            foreach (var peer in session.Sockets.Values) await peer.CloseAsync();
             return Results.Ok(session.Response(role!));
+        });
+
+        // The session's sockets, once it is approved with view: each role's messages go to the other
+        // role's socket of the same name, as far as the consent allows.
+        app.MapGet("/api/v1/session-requests/{code}/channel", async (string code, string role, HttpContext http) =>
+        {
+            var (session, tokenRole, refusal) = Open(code, http);
+            if (refusal is not null || tokenRole != role) return refusal ?? Refuse(401, "Token de sessão inválido.");
+            if (session!.State != "approved" || !session.ViewGranted || !http.WebSockets.IsWebSocketRequest)
+                return Refuse(403, "A sessão não foi aprovada para visualização.");
+            Peer peer = new(await http.WebSockets.AcceptWebSocketAsync());
+            session.Sockets[("channel", role)] = peer;
+            await peer.RelayAsync((type, _) => session.Sockets.GetValueOrDefault(("channel", Other(role))) is { } to
+                && (role == "device" ? type == WebSocketMessageType.Binary : type == WebSocketMessageType.Text && session.ControlGranted) ? to : null);
+            session.Sockets.TryRemove(KeyValuePair.Create(("channel", role), peer));
+            return Results.Empty;
         });
 
         return app;
     }
+
+    private static string Other(string role) => role == "device" ? "technician" : "device";
 
     private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
 
@@ -110,12 +131,65 @@ public static class LorlaTecServer
         public string State = "waiting";
         public bool RequestedControl, ViewGranted, ControlGranted, ChatGranted, FilesGranted;
         private readonly DateTimeOffset _expiresAt = DateTimeOffset.UtcNow.AddHours(1);
+        public readonly ConcurrentDictionary<(string Socket, string Role), Peer> Sockets = new();
 
         public string? RoleOf(string? token) =>
             string.IsNullOrEmpty(token) ? null : token == DeviceToken ? "device" : token == TechnicianToken ? "technician" : null;
 
         public SessionResponse Response(string role) => new(
             code, role == "device" ? DeviceToken : "", role == "technician" ? TechnicianToken : "", State, deviceLabel,
-            TechnicianName, _expiresAt, RequestedControl, ViewGranted, ControlGranted, false, false);
+            TechnicianName, _expiresAt, RequestedControl, ViewGranted, ControlGranted,
+            Sockets.ContainsKey(("channel", "device")), Sockets.ContainsKey(("channel", "device")) && Sockets.ContainsKey(("channel", "technician")));
+    }
+
+    /// <summary>One connected socket; sends to it go one at a time.</summary>
+    private sealed class Peer(WebSocket socket)
+    {
+        private readonly SemaphoreSlim _gate = new(1, 1);
+
+        /// <summary>Hands each whole message received to the peer that <paramref name="target"/> names, until the socket closes.</summary>
+        public async Task RelayAsync(Func<WebSocketMessageType, byte[], Peer?> target)
+        {
+            var buffer = new byte[64 * 1024];
+            using MemoryStream message = new();
+            try
+            {
+                while (true)
+                {
+                    var result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                    if (result.MessageType == WebSocketMessageType.Close) break;
+                    message.Write(buffer, 0, result.Count);
+                    if (!result.EndOfMessage) continue;
+                    var data = message.ToArray();
+                    message.SetLength(0);
+                    if (target(result.MessageType, data) is { } to) await to.SendAsync(data, result.MessageType);
+                }
+            }
+            catch (WebSocketException)
+            {
+                // The other end went away without a close.
+            }
+            await CloseAsync();
+        }
+
+        public async Task SendAsync(byte[] data, WebSocketMessageType type)
+        {
+            await _gate.WaitAsync();
+            try { await socket.SendAsync(data, type, true, CancellationToken.None); }
+            catch (WebSocketException) { }
+            finally { _gate.Release(); }
+        }
+
+        public async Task CloseAsync()
+        {
+            await _gate.WaitAsync();
+            try
+            {
+                if (socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Sessão encerrada", CancellationToken.None);
+            }
+            catch (WebSocketException) { }
+            finally { _gate.Release(); }
+        }
     }
 }
