@@ -1,6 +1,7 @@
 // Stand-in for the customer's app, the other end of a session, which is not part of this project: a
 // console program that shows a code, asks on the console for consent, sends a JPEG file as its screen
-// about once a second and prints the input that the technician sends. Not the real customer app.
+// about once a second, prints the input that the technician sends, and chats and exchanges files
+// through SessionFeatures. Not the real customer app.
 using System.Net.WebSockets;
 using System.Text;
 using LorlaTec.Contracts;
@@ -33,7 +34,7 @@ var control = approved && session.RequestedControl && Ask("Permitir o controle?"
 var chat = approved && Ask("Permitir a conversa?");
 var files = approved && Ask("Permitir arquivos?");
 await api.ConsentAsync(code, token, approved, approved, control, default, chat, files);
-Console.WriteLine(approved ? "Acesso aprovado. Digite /fim para encerrar." : "Acesso recusado.");
+Console.WriteLine(approved ? "Acesso aprovado." : "Acesso recusado.");
 if (!approved) return 0;
 
 using ClientWebSocket channel = new();
@@ -65,12 +66,46 @@ _ = Task.Run(async () =>
     End();
 });
 
-while (Console.ReadLine() is { } line)
+// Chat and files: each message from the technician is printed, each offered file is received into
+// the current folder, and every change of a transfer's state is printed.
+await using SessionFeatures features = new(args[0], session.TechnicianName);
+var (shown, accepted, states) = (0, new HashSet<string>(), new Dictionary<string, string>());
+features.Changed += () =>
 {
-    if (line.Trim() == "/fim")
+    lock (accepted)
     {
-        await api.EndAsync(code, token);
-        break;
+        foreach (var message in features.Messages.Skip(shown).Where(message => !message.Own))
+            Console.WriteLine($"[{message.At:HH:mm}] {message.Sender}: {message.Text}");
+        shown = features.Messages.Count;
+        foreach (var offer in features.Offers.Where(offer => accepted.Add(offer.ID)))
+            _ = features.AcceptAsync(offer, Path.Combine(Environment.CurrentDirectory, offer.Name));
+        foreach (var transfer in features.Transfers.Where(transfer => states.GetValueOrDefault(transfer.ID) != transfer.State))
+        {
+            states[transfer.ID] = transfer.State;
+            Console.WriteLine($"Arquivo {transfer.Name}: {transfer.State}");
+        }
+    }
+};
+await features.ConnectAsync(baseAddress, code, "device", token, default);
+Console.WriteLine("Digite uma mensagem para o técnico, /arquivo <caminho> para enviar um arquivo ou /fim para encerrar.");
+
+while (Console.ReadLine()?.Trim() is { } line)
+{
+    try
+    {
+        if (line == "/fim")
+        {
+            await api.EndAsync(code, token);
+            break;
+        }
+        if (line.StartsWith("/arquivo "))
+            await features.OfferFileAsync(line["/arquivo ".Length..].Trim());
+        else if (line.Length > 0)
+            await features.SendChatAsync(line);
+    }
+    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or WebSocketException)
+    {
+        Console.WriteLine($"Erro: {ex.Message}");
     }
 }
 End();

@@ -4,6 +4,7 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
+using System.Text.Json;
 using LorlaTec.Contracts;
 
 LorlaTecServer.Build(args).Run();
@@ -95,21 +96,43 @@ public static class LorlaTecServer
 
         // The session's sockets, once it is approved with view: each role's messages go to the other
         // role's socket of the same name, as far as the consent allows.
-        app.MapGet("/api/v1/session-requests/{code}/channel", async (string code, string role, HttpContext http) =>
-        {
-            var (session, tokenRole, refusal) = Open(code, http);
-            if (refusal is not null || tokenRole != role) return refusal ?? Refuse(401, "Token de sessão inválido.");
-            if (session!.State != "approved" || !session.ViewGranted || !http.WebSockets.IsWebSocketRequest)
-                return Refuse(403, "A sessão não foi aprovada para visualização.");
-            Peer peer = new(await http.WebSockets.AcceptWebSocketAsync());
-            session.Sockets[("channel", role)] = peer;
-            await peer.RelayAsync((type, _) => session.Sockets.GetValueOrDefault(("channel", Other(role))) is { } to
-                && (role == "device" ? type == WebSocketMessageType.Binary : type == WebSocketMessageType.Text && session.ControlGranted) ? to : null);
-            session.Sockets.TryRemove(KeyValuePair.Create(("channel", role), peer));
-            return Results.Empty;
-        });
+        foreach (var name in new[] { "channel", "features" })
+            app.MapGet($"/api/v1/session-requests/{{code}}/{name}", async (string code, string role, HttpContext http) =>
+            {
+                var (session, tokenRole, refusal) = Open(code, http);
+                if (refusal is not null || tokenRole != role) return refusal ?? Refuse(401, "Token de sessão inválido.");
+                if (session!.State != "approved" || !session.ViewGranted || !http.WebSockets.IsWebSocketRequest)
+                    return Refuse(403, "A sessão não foi aprovada para visualização.");
+                Peer peer = new(await http.WebSockets.AcceptWebSocketAsync());
+                session.Sockets[(name, role)] = peer;
+                if (name == "features")
+                    await peer.SendAsync(JsonSerializer.SerializeToUtf8Bytes(
+                        new { type = "policy", chat = session.ChatGranted, send = session.FilesGranted, receive = session.FilesGranted }),
+                        WebSocketMessageType.Text);
+                await peer.RelayAsync((type, data) =>
+                    session.Sockets.GetValueOrDefault((name, Other(role))) is { } to && Allowed(session, name, role, type, data) ? to : null);
+                session.Sockets.TryRemove(KeyValuePair.Create((name, role), peer));
+                return Results.Empty;
+            });
 
         return app;
+    }
+
+    /// <summary>
+    /// On the channel, frames go from the device and input from the technician when control was
+    /// granted; on the features socket, chat needs chat granted and file messages need files granted.
+    /// </summary>
+    private static bool Allowed(Session session, string socket, string role, WebSocketMessageType type, byte[] data)
+    {
+        if (socket == "channel")
+            return role == "device" ? type == WebSocketMessageType.Binary : type == WebSocketMessageType.Text && session.ControlGranted;
+        using var message = JsonDocument.Parse(data);
+        return message.RootElement.GetProperty("type").GetString() switch
+        {
+            "chat" => session.ChatGranted,
+            "offer" or "accept" or "chunk" or "done" => session.FilesGranted,
+            _ => true
+        };
     }
 
     private static string Other(string role) => role == "device" ? "technician" : "device";
