@@ -11,12 +11,13 @@ public sealed class ServerFixture : IAsyncLifetime
 
     public Uri BaseAddress { get; private set; } = null!;
 
-    public LorlaTecApi Api => new(BaseAddress);
+    public LorlaTecApi Api { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
         await _server.StartAsync();
         BaseAddress = new Uri(_server.Urls.First());
+        Api = new LorlaTecApi(BaseAddress);
     }
 
     public async Task DisposeAsync() => await _server.DisposeAsync();
