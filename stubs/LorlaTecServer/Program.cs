@@ -18,9 +18,12 @@ public static class LorlaTecServer
         var technicians = new ConcurrentDictionary<string, DateTimeOffset>();
         var sessions = new ConcurrentDictionary<string, Session>();
 
+        // Codes are looked up with spaces removed, so "123 456 789" finds "123456789".
+        Session? Find(string code) => sessions.GetValueOrDefault(code.Replace(" ", ""));
+
         (Session? Session, string? Role, IResult? Refusal) Open(string code, HttpContext http)
         {
-            if (!sessions.TryGetValue(code.Replace(" ", ""), out var session))
+            if (Find(code) is not { } session)
                 return (null, null, Refuse(404, "Código de sessão não encontrado."));
             var role = session.RoleOf(Bearer(http));
             return (session, role, role is null ? Refuse(401, "Token de sessão inválido.") : null);
@@ -48,7 +51,7 @@ public static class LorlaTecServer
         {
             if (!technicians.TryGetValue(Bearer(http) ?? "", out var expiresAt) || expiresAt <= DateTimeOffset.UtcNow)
                 return Refuse(401, "Autenticação do técnico inválida ou expirada.");
-            if (!sessions.TryGetValue(code.Replace(" ", ""), out var session))
+            if (Find(code) is not { } session)
                 return Refuse(404, "Código de sessão não encontrado.");
             lock (session)
             {
