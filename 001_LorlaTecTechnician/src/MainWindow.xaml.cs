@@ -271,6 +271,12 @@ public partial class MainWindow : Window
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
+            // Tools created for an approval whose connection then failed are released, so their
+            // feature connection does not stay open.
+            var failedTools = _tools;
+            _tools = null;
+            if (failedTools is not null) await failedTools.DisposeAsync();
+            UpdateSessionTools();
             ConnectionBadgeText.Text = "Erro de sessão";
             FooterStateText.Text = "Sessão não iniciada";
             RequestButton.IsEnabled = true;
