@@ -114,7 +114,7 @@ public partial class MainWindow : Window
     /// label.
     /// </summary>
     private static string CurrentVersion() =>
-        typeof(MainWindow).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        typeof(MainWindow).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion.Split('+')[0] ?? typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "em desenvolvimento";
 
     private void LanguagePicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
             ShowFloatingMenu();
             // Deferred to Loaded priority so the default position is applied after layout has
             // measured the now-visible menu.
-            Dispatcher.BeginInvoke(PositionFloatingMenuAtDefault, System.Windows.Threading.DispatcherPriority.Loaded);
+            Dispatcher.BeginInvoke(PositionFloatingMenuAtDefault, DispatcherPriority.Loaded);
             return;
         }
 
